@@ -1,11 +1,17 @@
 using System;
+using System.Collections;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using System.Windows.Forms;
 using ASCOM;
 using ASCOM.FLI;
 using ASCOM.Utilities;
+using FLI.Server.Contracts;
 using Xunit;
 
 // The driver keeps its device list, the simulated wheels and the profile in static state.
@@ -138,11 +144,11 @@ public class FilterWheelTests
         Application.Idle += idle;
         wheel.SetupDialog();
         Assert.Equal(5, rows);
-        wheel.Connected = false;
 
         var again = Connect("flifil0;514");
         Assert.Equal(new[] { "Clear", "Rouge", "Green" }, again.Names.Take(3));
         again.Connected = false;
+        wheel.Connected = false;
     }
 
     [Fact]
@@ -172,5 +178,43 @@ public class FilterWheelTests
         Assert.Throws<MethodNotImplementedException>(() => wheel.CommandBool("x", true));
         Assert.Throws<MethodNotImplementedException>(() => wheel.CommandString("x", true));
         wheel.Connected = false;
+    }
+
+    public class ServerRecorder : MarshalByRefObject, IFliCallback
+    {
+        public readonly ConcurrentQueue<string> Calls = new ConcurrentQueue<string>();
+
+        public void ConnectFilterWheel(bool connected) => Calls.Enqueue($"Connect {connected}");
+
+        public void SetFilterWheelAvailable(bool available) => Calls.Enqueue($"Available {available}");
+
+        public void SetFilterWheelNames(string[] names) => Calls.Enqueue("Names " + string.Join(",", names));
+
+        public void SetFilterWheelPos(int position) => Calls.Enqueue($"Pos {position}");
+    }
+
+    [Fact]
+    public void TheServerHearsConnectMovesAndDisconnect()
+    {
+        var recorder = new ServerRecorder();
+        var properties = new Hashtable { ["name"] = "recorder", ["port"] = ScsServiceDriverBase<IFliCallback>.ServerPort, ["bindTo"] = "127.0.0.1" };
+        var channel = new TcpServerChannel(properties, null);
+        ChannelServices.RegisterChannel(channel, false);
+        RemotingServices.Marshal(recorder, ScsServiceDriverBase<IFliCallback>.ServerObjectUri);
+        try
+        {
+            var wheel = Connect("flifil1;1026");
+            wheel.Position = 3;
+            Assert.True(SpinWait.SpinUntil(() => recorder.Calls.Contains("Pos 3"), 5000));
+            wheel.Connected = false;
+        }
+        finally
+        {
+            RemotingServices.Disconnect(recorder);
+            ChannelServices.UnregisterChannel(channel);
+        }
+
+        var expected = new[] { "Connect True", "Available True", "Names L,R,G,B,Ha,OIII,SII", "Pos 0", "Pos 3", "Connect False", "Available False" };
+        Assert.Equal(expected, recorder.Calls);
     }
 }
