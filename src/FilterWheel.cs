@@ -98,8 +98,8 @@ namespace ASCOM.FLI
         #region ASCOM Registration
 
         /// <summary>
-        /// Both driver ids are registered under the same description. With bRegister false nothing
-        /// is removed.
+        /// Both driver ids are registered under the same description. With bRegister false both
+        /// are removed.
         /// </summary>
         private static void RegUnregASCOM(bool bRegister)
         {
@@ -110,6 +110,10 @@ namespace ASCOM.FLI
                 {
                     of.Register(DriverId, DriverDescription);
                 }
+                else
+                {
+                    of.Unregister(DriverId);
+                }
             }
 
             using (var of = new Profile())
@@ -118,6 +122,10 @@ namespace ASCOM.FLI
                 if (bRegister)
                 {
                     of.Register("ASCOM.FLI.FilterWheel2", DriverDescription);
+                }
+                else
+                {
+                    of.Unregister("ASCOM.FLI.FilterWheel2");
                 }
             }
         }
@@ -629,10 +637,6 @@ namespace ASCOM.FLI
 
         private void ConnectDisconnect(bool value)
         {
-            // CurrentFilterWheel is cleared on every set of Connected, including a set to the
-            // current value. Only a successful Connect restores it.
-            CurrentFilterWheel = null;
-
             try
             {
                 LogMessage($"Set {value}");
@@ -640,6 +644,10 @@ namespace ASCOM.FLI
                 {
                     return;
                 }
+
+                // CurrentFilterWheel is cleared on a real change of state. Only a successful Connect
+                // restores it.
+                CurrentFilterWheel = null;
 
                 if (value)
                 {
@@ -723,7 +731,7 @@ namespace ASCOM.FLI
                 else
                 {
                     DeviceSerialNo = serial;
-                    LogMessage("Device model '" + serial + "'");
+                    LogMessage("Device serial '" + serial + "'");
                 }
 
                 // IsConnected has to be true before ResetPosition, because the position property
@@ -833,11 +841,12 @@ namespace ASCOM.FLI
         private void WaitForMovingTask(bool cancel = true)
         {
             LogMessage("Start");
-            // _sync is held during the Wait, and MoveSlot's final DisposeMovingResources also
-            // needs _sync. The task can therefore only release its state after this method
-            // returns.
+            // The Wait runs outside _sync, because MoveSlot's and Homing's final
+            // DisposeMovingResources needs _sync.
+            Task task;
             lock (_sync)
             {
+                task = _movingTask;
                 if (_movingTask != null)
                 {
                     if (cancel)
@@ -846,9 +855,9 @@ namespace ASCOM.FLI
                         // token, so the Wait below lasts until the device call returns.
                         _movingCts.Cancel();
                     }
-                    _movingTask.Wait();
                 }
             }
+            task?.Wait();
             LogMessage("Done!");
         }
 
@@ -942,11 +951,10 @@ namespace ASCOM.FLI
             {
                 (var status, var err) = CheckStatus();
 
-                // Homing is skipped when both the PHYSICALLY_PRESENT and HOMED bits are set, and
-                // the wheel is only driven home when either bit is clear. The same two-bit test is
-                // repeated after the wait loop.
-                if ((status & FliFilterWheelStatus.FLI_FILTER_WHEEL_PHYSICALLY_PRESENT) != 0 &&
-                    (status & FliFilterWheelStatus.FLI_FILTER_WHEEL_HOMED) != 0)
+                // A wheel that shows neither PHYSICALLY_PRESENT nor HOMED is reported as not found,
+                // and any other is driven home. The same two-bit test is repeated after the wait loop.
+                if ((status & FliFilterWheelStatus.FLI_FILTER_WHEEL_PHYSICALLY_PRESENT) == 0 &&
+                    (status & FliFilterWheelStatus.FLI_FILTER_WHEEL_HOMED) == 0)
                 {
                     var txtOk = $"FW home position not found (status = {status})";
                     LogError(txtOk);
@@ -981,8 +989,8 @@ namespace ASCOM.FLI
 
                         } while ((status & FliFilterWheelStatus.DeviceStateMask) != 0);
 
-                        if ((status & FliFilterWheelStatus.FLI_FILTER_WHEEL_PHYSICALLY_PRESENT) != 0 &&
-                            (status & FliFilterWheelStatus.FLI_FILTER_WHEEL_HOMED) != 0)
+                        if ((status & FliFilterWheelStatus.FLI_FILTER_WHEEL_PHYSICALLY_PRESENT) == 0 &&
+                            (status & FliFilterWheelStatus.FLI_FILTER_WHEEL_HOMED) == 0)
                         {
                             var txtOk = $"FW home position not found (status = {status})";
                             LogError(txtOk);

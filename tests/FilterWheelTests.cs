@@ -7,6 +7,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ASCOM;
 using ASCOM.FLI;
@@ -48,6 +49,19 @@ public class FilterWheelTests
     {
         Assert.True(SpinWait.SpinUntil(() => wheel.Position != -1, 5000));
         return wheel.Position;
+    }
+
+    [Fact]
+    public void RegisterAddsBothIdsAndUnregisterRemovesThem()
+    {
+        var ids = new[] { DriverId, "ASCOM.FLI.FilterWheel2" };
+        using (var profile = new Profile { DeviceType = "FilterWheel" })
+        {
+            FilterWheel.RegisterASCOM(typeof(FilterWheel));
+            Assert.All(ids, id => Assert.Equal("ASCOM FilterWheel Driver for FLI", profile.GetValue(id, "", "", null)));
+            FilterWheel.UnregisterASCOM(typeof(FilterWheel));
+            Assert.All(ids, id => Assert.Null(profile.GetValue(id, "", "", null)));
+        }
     }
 
     [Fact]
@@ -120,9 +134,35 @@ public class FilterWheelTests
     }
 
     [Fact]
+    public void DisconnectDuringAMoveReturns()
+    {
+        var wheel = Connect("flifil0;514");
+        wheel.Position = 4;
+        Assert.True(Task.Run(() => wheel.Connected = false).Wait(5000));
+        Assert.False(wheel.Connected);
+    }
+
+    [Fact]
+    public void HomeDrivesTheWheelToSlotZeroAndReportsItsStatus()
+    {
+        var wheel = Connect("flifil0;514");
+        wheel.Position = 3;
+        Assert.Equal(3, WaitForPosition(wheel));
+        var reports = new ConcurrentQueue<string>();
+        var done = new ManualResetEventSlim();
+        wheel.Home(reports.Enqueue, done.Set);
+        Assert.True(done.Wait(5000));
+        Assert.DoesNotContain(reports, r => r.Contains("not found"));
+        Assert.Contains("HOMED", reports.Last());
+        Assert.Equal(0, wheel.Position);
+        wheel.Connected = false;
+    }
+
+    [Fact]
     public void SetupDialogRenamesAFilterOfTheConnectedWheel()
     {
         var wheel = Connect("flifil0;514");
+        wheel.Connected = true;
         var rows = 0;
         EventHandler idle = null;
         idle = (sender, e) =>
