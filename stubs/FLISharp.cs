@@ -19,7 +19,7 @@ namespace FLISharp
 
     public static class FilterWheelDevice
     {
-        public static int ActiveWheel { get; set; }
+        public static int ActiveWheel { get; }
     }
 
     /// <summary>Where the wrapper logs; the driver points these at its trace.</summary>
