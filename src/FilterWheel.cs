@@ -503,8 +503,12 @@ namespace ASCOM.FLI
                 {
                     LogError(StrCommunicationsErrorWithFilterWheelDisconnecting);
                     // Disconnect clears IsConnected, and the throw then reports the communication
-                    // failure to the caller.
-                    Disconnect(); // sets isConnected = false, Closing = false
+                    // failure to the caller. During Disconnect's own home (Closing) no second
+                    // Disconnect is started.
+                    if (!Closing)
+                    {
+                        Disconnect(); // sets isConnected = false, Closing = true
+                    }
                     throw new NotConnectedException(StrCommunicationsErrorWithFilterWheelDisconnecting);
                 }
                 // A negative position from the device triggers a move to slot 0. The call goes
@@ -556,7 +560,10 @@ namespace ASCOM.FLI
                     if (Wrapper.GetFilterPos(_dev, out var pos) != 0)
                     {
                         LogError(StrCommunicationsErrorWithFilterWheelDisconnecting);
-                        Disconnect(); // sets isConnected = false, Closing = false
+                        if (!Closing)
+                        {
+                            Disconnect(); // sets isConnected = false, Closing = true
+                        }
                         throw new NotConnectedException(StrCommunicationsErrorWithFilterWheelDisconnecting);
                     }
                     // Asking for the current slot returns without starting a task, so no server
@@ -758,13 +765,17 @@ namespace ASCOM.FLI
             catch (Exception ex)
             {
                 LogError(ex);
+                // A wheel whose filters cannot be read is closed again and left disconnected.
+                IsConnected = false;
+                Wrapper.Close(_dev);
+                _dev = -1;
             }
         }
 
         internal void GetFilterWheelNames()
         {
-            // HandleError turns a failing call into an exception, which Connect's catch logs.
-            // IsConnected is already true by then.
+            // HandleError turns a failing call into an exception, which Connect's catch logs
+            // before it clears IsConnected again.
             Wrapper.HandleError(Wrapper.GetFilterCount(_dev, ref _filterCount));
             LogMessage("Connecting to Device '" + DeviceName + "', model " + _deviceModel + ", s/n '" + DeviceSerialNo + "', filter count = " + _filterCount);
 

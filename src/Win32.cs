@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace ASCOM.FLI
@@ -37,7 +38,11 @@ namespace ASCOM.FLI
         [DllImport("shcore.dll", SetLastError = true)]
         public static extern int SetProcessDpiAwareness(PROCESS_DPI_AWARENESS awareness);
 
+        /// <summary>
+        /// The context is a handle, pointer-sized in a 64-bit process: pass (IntPtr)(int) of a
+        /// DPI_AWARENESS_CONTEXT value.
+        /// </summary>
         [DllImport("user32.dll", SetLastError = true)]
-        public static extern bool SetProcessDpiAwarenessContext(DPI_AWARENESS_CONTEXT dpiFlag);    
+        public static extern bool SetProcessDpiAwarenessContext(IntPtr dpiFlag);    
     }
 }

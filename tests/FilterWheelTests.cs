@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -13,6 +14,7 @@ using ASCOM;
 using ASCOM.FLI;
 using ASCOM.Utilities;
 using FLI.Server.Contracts;
+using FLISharp;
 using Xunit;
 
 // The driver keeps its device list, the simulated wheels and the profile in static state.
@@ -131,6 +133,14 @@ public class FilterWheelTests
         Assert.Throws<InvalidValueException>(() => wheel.Position = 5);
         wheel.Connected = false;
         Assert.Throws<NotConnectedException>(() => wheel.Position);
+
+        // A wheel that stops answering disconnects the driver, also when it homes on disconnect.
+        wheel = Connect("flifil0;514");
+        wheel.HomeOnDisconnect = true;
+        Wrapper.Close((int)typeof(FilterWheel).GetField("_dev", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wheel));
+        Assert.True(Task.Run(() => Assert.Throws<NotConnectedException>(() => wheel.Position)).Wait(5000));
+        Assert.False(wheel.Connected);
+        SetProfile("HomeOnDisconnect", "False");
     }
 
     [Fact]
