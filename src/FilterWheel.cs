@@ -503,12 +503,8 @@ namespace ASCOM.FLI
                 {
                     LogError(StrCommunicationsErrorWithFilterWheelDisconnecting);
                     // Disconnect clears IsConnected, and the throw then reports the communication
-                    // failure to the caller. During Disconnect's own home (Closing) no second
-                    // Disconnect is started.
-                    if (!Closing)
-                    {
-                        Disconnect(); // sets isConnected = false, Closing = true
-                    }
+                    // failure to the caller.
+                    Disconnect(); // sets isConnected = false, Closing = false
                     throw new NotConnectedException(StrCommunicationsErrorWithFilterWheelDisconnecting);
                 }
                 // A negative position from the device triggers a move to slot 0. The call goes
@@ -560,10 +556,7 @@ namespace ASCOM.FLI
                     if (Wrapper.GetFilterPos(_dev, out var pos) != 0)
                     {
                         LogError(StrCommunicationsErrorWithFilterWheelDisconnecting);
-                        if (!Closing)
-                        {
-                            Disconnect(); // sets isConnected = false, Closing = true
-                        }
+                        Disconnect(); // sets isConnected = false, Closing = false
                         throw new NotConnectedException(StrCommunicationsErrorWithFilterWheelDisconnecting);
                     }
                     // Asking for the current slot returns without starting a task, so no server
@@ -811,6 +804,12 @@ namespace ASCOM.FLI
         {
             // called by ASCOM when setting Connect to the device driver to false
 
+            // A position call that fails during this method's own home calls it again; the
+            // running call finishes the disconnect.
+            if (Closing)
+            {
+                return;
+            }
             Closing = true;
             // Homing here goes through the position property, which needs IsConnected still true.
             // Disconnect therefore clears IsConnected only at the end.
