@@ -103,29 +103,29 @@ namespace ASCOM.FLI
         /// </summary>
         private static void RegUnregASCOM(bool bRegister)
         {
-            using (var of = new Profile())
+            using (var profile = new Profile())
             {
-                of.DeviceType = StrFilterWheel;
+                profile.DeviceType = StrFilterWheel;
                 if (bRegister)
                 {
-                    of.Register(DriverId, DriverDescription);
+                    profile.Register(DriverId, DriverDescription);
                 }
                 else
                 {
-                    of.Unregister(DriverId);
+                    profile.Unregister(DriverId);
                 }
             }
 
-            using (var of = new Profile())
+            using (var profile = new Profile())
             {
-                of.DeviceType = StrFilterWheel;
+                profile.DeviceType = StrFilterWheel;
                 if (bRegister)
                 {
-                    of.Register("ASCOM.FLI.FilterWheel2", DriverDescription);
+                    profile.Register("ASCOM.FLI.FilterWheel2", DriverDescription);
                 }
                 else
                 {
-                    of.Unregister("ASCOM.FLI.FilterWheel2");
+                    profile.Unregister("ASCOM.FLI.FilterWheel2");
                 }
             }
         }
@@ -241,7 +241,7 @@ namespace ASCOM.FLI
         private const string DriverDescription = "ASCOM FilterWheel Driver for FLI";
         private const string StrCommunicationsErrorWithFilterWheelDisconnecting = "Communications error with filter wheel, disconnecting";
         private readonly object _sync;
-        internal static readonly List<(string, string, int)> ListNames = new List<(string, string, int)>();
+        internal static readonly List<(string File, string Name, int Domain)> ListNames = new List<(string File, string Name, int Domain)>();
         internal bool IsConnected { get; private set; }
         protected override string LogName => "FLI.FW";
         protected override AscomDriver AscomDriver => AscomDriver.FilterWheel;
@@ -390,7 +390,7 @@ namespace ASCOM.FLI
                 {
                     case StrGetDeviceNames:
 
-                        return string.Join(";", ListNames.Select(x => x.Item1));
+                        return string.Join(";", ListNames.Select(x => x.File));
 
                     case StrSetDeviceName:
                         // The selection is cleared before parsing. Empty or malformed parameters
@@ -400,17 +400,17 @@ namespace ASCOM.FLI
                         DeviceDomain = 0;
                         if (!string.IsNullOrWhiteSpace(actionParameters))
                         {
-                            var sa = actionParameters.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                            if (sa.Length == 1)
+                            var parts = actionParameters.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                            if (parts.Length == 1)
                             {
-                                DeviceName = sa[0];
+                                DeviceName = parts[0];
                             }
-                            else if (sa.Length > 1)
+                            else if (parts.Length > 1)
                             {
-                                DeviceName = sa[0];
+                                DeviceName = parts[0];
                                 // The parameters are "name;domain". A domain that does not parse
                                 // becomes 0.
-                                DeviceDomain = int.TryParse(sa[1], out var domain) ? domain : 0;
+                                DeviceDomain = int.TryParse(parts[1], out var domain) ? domain : 0;
                             }
                         }
 
@@ -428,8 +428,8 @@ namespace ASCOM.FLI
                                 // index leaves the selection cleared.
                                 if (index >= 0 && index < ListNames.Count)
                                 {
-                                    DeviceName = ListNames[index].Item1;
-                                    DeviceDomain = ListNames[index].Item3;
+                                    DeviceName = ListNames[index].File;
+                                    DeviceDomain = ListNames[index].Domain;
                                 }
                             }
                         }
@@ -676,11 +676,11 @@ namespace ASCOM.FLI
             }
 
             var noDeviceName = string.IsNullOrWhiteSpace(DeviceName);
-            var exists = ListNames.FirstOrDefault(x => x.Item1 == DeviceName);
+            var found = ListNames.FirstOrDefault(x => x.File == DeviceName);
             // FirstOrDefault on a value tuple yields (null, null, 0) when there is no match. That
             // default tuple is treated as meaning the stored DeviceName is not in the enumerated
             // list.
-            if (exists.Item1 == null && exists.Item2 == null && exists.Item3 == 0)
+            if (found.File == null && found.Name == null && found.Domain == 0)
             {
                 //no device - reset
                 noDeviceName = true;
@@ -690,8 +690,8 @@ namespace ASCOM.FLI
             // later connects reuse it.
             if (noDeviceName)
             {
-                DeviceName = ListNames[0].Item1;
-                DeviceDomain = ListNames[0].Item3;
+                DeviceName = ListNames[0].File;
+                DeviceDomain = ListNames[0].Domain;
 
                 LogMessage($"Selected device '{DeviceName}'");
 
@@ -966,9 +966,9 @@ namespace ASCOM.FLI
                 if ((status & FliFilterWheelStatus.FLI_FILTER_WHEEL_PHYSICALLY_PRESENT) == 0 &&
                     (status & FliFilterWheelStatus.FLI_FILTER_WHEEL_HOMED) == 0)
                 {
-                    var txtOk = $"FW home position not found (status = {status})";
-                    LogError(txtOk);
-                    report?.Invoke(txtOk);
+                    var text = $"FW home position not found (status = {status})";
+                    LogError(text);
+                    report?.Invoke(text);
                 }
                 else
                 {
@@ -981,9 +981,9 @@ namespace ASCOM.FLI
 
                     if (err != 0)
                     {
-                        var txtOk = $"FLIHomeDevice({_dev}) = {err}";
-                        LogError(txtOk);
-                        report?.Invoke(txtOk);
+                        var text = $"FLIHomeDevice({_dev}) = {err}";
+                        LogError(text);
+                        report?.Invoke(text);
                     }
                     else
                     {
@@ -1002,9 +1002,9 @@ namespace ASCOM.FLI
                         if ((status & FliFilterWheelStatus.FLI_FILTER_WHEEL_PHYSICALLY_PRESENT) == 0 &&
                             (status & FliFilterWheelStatus.FLI_FILTER_WHEEL_HOMED) == 0)
                         {
-                            var txtOk = $"FW home position not found (status = {status})";
-                            LogError(txtOk);
-                            report?.Invoke(txtOk);
+                            var text = $"FW home position not found (status = {status})";
+                            LogError(text);
+                            report?.Invoke(text);
                         }
                     }
                 }

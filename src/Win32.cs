@@ -43,6 +43,6 @@ namespace ASCOM.FLI
         /// DPI_AWARENESS_CONTEXT value.
         /// </summary>
         [DllImport("user32.dll", SetLastError = true)]
-        public static extern bool SetProcessDpiAwarenessContext(IntPtr dpiFlag);    
+        public static extern bool SetProcessDpiAwarenessContext(IntPtr dpiContext);    
     }
 }
