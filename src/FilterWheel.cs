@@ -313,7 +313,7 @@ namespace ASCOM.FLI
             get
             {
                 LogMessage("2");
-                return Convert.ToInt16("2");
+                return 2;
             }
         }
 
