@@ -504,7 +504,7 @@ namespace ASCOM.FLI
                     LogError(StrCommunicationsErrorWithFilterWheelDisconnecting);
                     // Disconnect clears IsConnected, and the throw then reports the communication
                     // failure to the caller.
-                    Disconnect(); // sets isConnected = false, Closing = false
+                    Disconnect(); // sets IsConnected = false
                     throw new NotConnectedException(StrCommunicationsErrorWithFilterWheelDisconnecting);
                 }
                 // A negative position from the device triggers a move to slot 0. The call goes
@@ -556,7 +556,7 @@ namespace ASCOM.FLI
                     if (Wrapper.GetFilterPos(_dev, out var pos) != 0)
                     {
                         LogError(StrCommunicationsErrorWithFilterWheelDisconnecting);
-                        Disconnect(); // sets isConnected = false, Closing = false
+                        Disconnect(); // sets IsConnected = false
                         throw new NotConnectedException(StrCommunicationsErrorWithFilterWheelDisconnecting);
                     }
                     // Asking for the current slot returns without starting a task, so no server
